@@ -1,0 +1,9 @@
+namespace Configuration
+{
+	public enum EnumFeature
+	{
+		VAUDIT,
+		AGENT,
+		VIEWER
+	}
+}
