@@ -558,7 +558,7 @@ namespace Configuration
                         logger.InfoFormat("メインＤＢに設定ファイル管理ディレクトリを作成：{0}", base.DBDataConfPath);
                         Directory.CreateDirectory(base.DBDataConfPath);
                     }
-                    logger.InfoFormat("メインＤＢバージョンファイルを出力：{0}", Path.Combine(base.DBDataConfPath, base.VERSION_FILE_NAME));
+                    logger.InfoFormat("メインＤＢバージョンファイルを出力：{0}", Path.Combine(base.DBDataConfPath, VERSION_FILE_NAME));
                     this.resetDBVersionFile(base.DBDataConfPath);
                 }
                 catch (Exception e)

@@ -473,13 +473,29 @@ namespace Configuration.database
 		/// </summary>
 		private void CreatePasswordFile()
 		{
+			if (string.IsNullOrEmpty(UserHomePath))
+			{
+				return;
+			}
+			Directory.CreateDirectory(Path.GetDirectoryName(PasswordFilePath));
+			string[] fields = { Host, Port, DatabaseName, UserName, Password };
+			File.WriteAllText(PasswordFilePath, string.Join(":", Array.ConvertAll(fields, f => f.Replace("\\", "\\\\").Replace(":", "\\:"))) + "\n");
 		}
+
+		/// <summary>
+		/// パスワードファイル（libpqのpgpass形式）のパス
+		/// </summary>
+		private string PasswordFilePath => Path.Combine(UserHomePath, "postgresql", "pgpass.conf");
 
 		/// <summary>
 		/// パスワードファイル削除
 		/// </summary>
 		private void DeletePasswordFile()
 		{
+			if (!string.IsNullOrEmpty(UserHomePath) && File.Exists(PasswordFilePath))
+			{
+				File.Delete(PasswordFilePath);
+			}
 		}
 	}
 }
