@@ -101,7 +101,7 @@ namespace Configuration.Tests
 		public string Psql(string sql, string db = "vauditdb")
 		{
 			return Run(Path.Combine(InstallPath, "pgsql", "bin", "psql.exe"),
-				string.Format("-X -A -t -v ON_ERROR_STOP=1 -h 127.0.0.1 -p {0} -U vaudit -d {1} -c \"{2}\"", Port, db, sql.Replace("\"", "\\\"")), Password).Trim();
+				string.Format("-X -q -A -t -v ON_ERROR_STOP=1 -h 127.0.0.1 -p {0} -U vaudit -d {1} -c \"{2}\"", Port, db, sql.Replace("\"", "\\\"")), Password).Trim();
 		}
 
 		public void Dispose()
