@@ -145,10 +145,15 @@ namespace Configuration
 		}
 
 		/// <summary>
-		/// サービスを起動し、起動完了まで待ちます。
+		/// サービスを起動し、起動完了まで待ちます。起動済みのサービスは何もしません。
 		/// </summary>
 		public static void startService(string name, string[] args)
 		{
+			if ("RUNNING".Equals(getServiceState(name)))
+			{
+				logger.InfoFormat("サービス{0}は起動済みです", name);
+				return;
+			}
 			StringBuilder sb = new StringBuilder("start ").Append(quartStr(name));
 			foreach (string arg in args ?? new string[0])
 			{
