@@ -4,7 +4,7 @@
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 pg_config=/usr/lib/postgresql/15/bin/pg_config
-pkgs=(mono-complete postgresql-15 postgresql-server-dev-15 locales make gcc)
+pkgs=(mono-complete postgresql-15 postgresql-server-dev-15 locales make gcc openssl)
 
 missing=()
 for p in "${pkgs[@]}"; do
