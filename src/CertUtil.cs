@@ -26,7 +26,16 @@ namespace Configuration
 		{
 			X509Certificate2 cert = new X509Certificate2(pfxPath, password,
 				X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
-			X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+			addToStore(cert, StoreName.My);
+			return cert.Thumbprint;
+		}
+
+		/// <summary>
+		/// 証明書をコンピューターのストアに入れます。
+		/// </summary>
+		internal static void addToStore(X509Certificate2 cert, StoreName storeName)
+		{
+			X509Store store = new X509Store(storeName, StoreLocation.LocalMachine);
 			store.Open(OpenFlags.ReadWrite);
 			try
 			{
@@ -36,8 +45,7 @@ namespace Configuration
 			{
 				store.Close();
 			}
-			logger.InfoFormat("証明書をインストールしました：{0} {1}", cert.Subject, cert.Thumbprint);
-			return cert.Thumbprint;
+			logger.InfoFormat("証明書を{0}にインストールしました：{1} {2}", storeName, cert.Subject, cert.Thumbprint);
 		}
 
 		/// <summary>

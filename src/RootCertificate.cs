@@ -1,8 +1,5 @@
 using System.IO;
-using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
-
-using log4net;
 
 namespace Configuration
 {
@@ -11,8 +8,6 @@ namespace Configuration
 	/// </summary>
 	public class RootCertificate
 	{
-		private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
 		/// <summary>
 		/// ルート証明書のファイル名
 		/// </summary>
@@ -29,17 +24,7 @@ namespace Configuration
 		public void Install()
 		{
 			X509Certificate2 cert = new X509Certificate2(Path.Combine(RootPath, ROOT_CERT_FILENAME));
-			X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-			store.Open(OpenFlags.ReadWrite);
-			try
-			{
-				store.Add(cert);
-			}
-			finally
-			{
-				store.Close();
-			}
-			logger.InfoFormat("ルート証明書をインストールしました：{0} {1}", cert.Subject, cert.Thumbprint);
+			CertUtil.addToStore(cert, StoreName.Root);
 		}
 	}
 }

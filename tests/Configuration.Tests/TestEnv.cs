@@ -120,8 +120,8 @@ namespace Configuration.Tests
 		private static void resetStatics()
 		{
 			const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-			((IEnumerable)typeof(ErrorGenerator).GetField("errors", flags).GetValue(ErrorGenerator.GetInstance())).GetType().GetMethod("Clear")
-				.Invoke(typeof(ErrorGenerator).GetField("errors", flags).GetValue(ErrorGenerator.GetInstance()), null);
+			object errors = typeof(ErrorGenerator).GetField("errors", flags).GetValue(ErrorGenerator.GetInstance());
+			errors.GetType().GetMethod("Clear").Invoke(errors, null);
 			((IDictionary)typeof(SettingManager).GetField("cache", flags).GetValue(SettingManager.getInstance())).Clear();
 			typeof(Updater).GetField("isResetMonitoringStatusExecuted", flags).SetValue(null, false);
 			typeof(Updater).GetField("_updateTabNum", flags).SetValue(null, null);
