@@ -24,9 +24,9 @@ namespace Example
 			string password = new DBSetting { planePassword = "example-password" }.password;
 			try
 			{
-				run("bash", "stubs/pgsql.sh " + installDir);
+				run("bash", "stubs/pgsql.sh \"" + installDir + "\"");
 				Console.WriteLine("pgsql stand-in laid out in " + installDir);
-				run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=ExampleRoot -outform DER -keyout /dev/null -out " + Path.Combine(installDir, "RootCA.cer"));
+				run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=ExampleRoot -outform DER -keyout /dev/null -out \"" + Path.Combine(installDir, "RootCA.cer") + "\"");
 
 				Installer inst = new Installer();
 				inst.setInstallPath(installDir);

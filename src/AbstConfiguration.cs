@@ -745,7 +745,7 @@ namespace Configuration
         public void CreateMaintService()
         {
             //デマンド起動でサービス作成
-            string path = $"{pg_ctrlPath} runservice -N \"{SERVICE_ID_MAINTENANCE}\" -w -D \"{DBDataPath}\" -l \"{DBDataPath}\\dblog.txt\"";
+            string path = $"\"{pg_ctrlPath}\" runservice -N \"{SERVICE_ID_MAINTENANCE}\" -w -D \"{DBDataPath}\" -l \"{DBDataPath}\\dblog.txt\"";
             InstallService(SERVICE_ID_MAINTENANCE, SERVICE_DISPLAY_MAINTENANCE, path, "own", "demand");
         }
 

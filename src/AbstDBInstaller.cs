@@ -202,6 +202,7 @@ namespace Configuration
             // postgres のパスワードを設定し、pg_hba.conf を更新する。
             String filepath = Path.Combine(DBDataPath, "pg_hba.conf");
             String filebak = filepath + ".bak";
+            File.Delete(filebak);
             StreamWriter writer = null;
             try
             {
@@ -244,7 +245,7 @@ namespace Configuration
                     writer = null;
                 }
                 // 生成したファイルを削除し、元のファイルに戻す
-                if (File.Exists(filepath))
+                if (File.Exists(filepath) && File.Exists(filebak))
                 {
                     File.Delete(filepath);
                 }
@@ -390,9 +391,7 @@ namespace Configuration
             optionSb.Append(" -h ").Append(ServerName);
             optionSb.Append(" -p ").Append(Port);
             optionSb.Append(" -d ").Append(DBName);
-            // The path is appended without quotes, so a file path containing spaces is split into
-            // separate arguments.
-            optionSb.Append(" -q -f ").Append(filePath);
+            optionSb.Append(" -q -f ").Append(ConfigurationUtil.quartStr(filePath));
             String dbOption = optionSb.ToString();
 
             // The options are passed to exec() rather than to the constructor, unlike the other

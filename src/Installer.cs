@@ -832,11 +832,10 @@ namespace Configuration
 						// data was actually loaded, that is when rules exist.
 						wherePhrase = wherePhrase + "table_number <> " + Arc_Table_Number + " and ";
 					}
-
-					wherePhrase = wherePhrase + "monitoring_data_status <> " + ((int)MonitoringDetectionStatus.OK).ToString();
 				}
 				finally
 				{
+					wherePhrase = wherePhrase + "monitoring_data_status <> " + ((int)MonitoringDetectionStatus.OK).ToString();
 					logger.InfoFormat("検知ステータスを削除済みに変更");
 
 					pg.execSQLWithPassword(new[] { "UPDATE event_log_table SET monitoring_data_status = " + (int)MonitoringDetectionStatus.Delete + wherePhrase	});

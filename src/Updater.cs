@@ -1278,8 +1278,8 @@ namespace Configuration
 
             bool isErr = ErrorGenerator.GetInstance().isErrExist(EnumError.Dispose);
 
-            // For each folder still in the list, the new folder is deleted and the "_bk" copy is
-            // moved back. This happens only when endDBUpdate has not already cleared the list. The
+            // For each folder still in the list, the new folder, if one was made, is deleted and the
+            // "_bk" copy is moved back. This happens only when endDBUpdate has not already cleared the list. The
             // pause between the delete and the move gives the filesystem time to release the
             // folder.
             foreach (KeyValuePair<string, string> kvp in moveDirList)
@@ -1288,7 +1288,10 @@ namespace Configuration
                 {
                     try
                     {
-                        Directory.Delete(kvp.Key, true);
+                        if (Directory.Exists(kvp.Key))
+                        {
+                            Directory.Delete(kvp.Key, true);
+                        }
                         System.Threading.Thread.Sleep(1000);
                         Directory.Move(kvp.Value, kvp.Key);
                         logger.Info(kvp.Value + " を " + kvp.Key + "へ移動しました");

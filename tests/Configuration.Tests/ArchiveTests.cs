@@ -38,8 +38,8 @@ namespace Configuration.Tests
 				string dump = Path.Combine(env.InstallPath, "pgsql", "bin", "pg_dump.exe");
 				string conn = "-Fc -h 127.0.0.1 -p " + env.Port + " -U vaudit -d vauditdb ";
 				TestEnv.Run(dump, conn + "-t " + share + " -t event_log_table -t data_count_log -t access_monitoring_rule -t access_monitoring_rule_log -t setting_files -t version_4_5_9 -f "
-					+ Path.Combine(arcDir, "vvaultaudit_arc_" + TABLE_NUMBER + ".dmp3"), env.Password);
-				TestEnv.Run(dump, conn + "-t " + monitor + " -f " + Path.Combine(arcDir, "vvaultmonitor_arc_" + TABLE_NUMBER + ".dmp"), env.Password);
+					+ TestEnv.Quote(Path.Combine(arcDir, "vvaultaudit_arc_" + TABLE_NUMBER + ".dmp3")), env.Password);
+				TestEnv.Run(dump, conn + "-t " + monitor + " -f " + TestEnv.Quote(Path.Combine(arcDir, "vvaultmonitor_arc_" + TABLE_NUMBER + ".dmp")), env.Password);
 			}
 		}
 
@@ -71,8 +71,15 @@ namespace Configuration.Tests
 					Assert.Equal((int)AgentSetting.STORAGE_TYPE.Local, agent.Basic.Arc_Dir_StorageType);
 					Assert.Contains("ma1", File.ReadAllText(Path.Combine(env.InstallPath, "VVAULTAUDITMAServers.config")));
 
+					// rules but no monitoring archive: the file is named in the error and every non-OK status becomes deleted
+					env.Psql("update event_log_table set monitoring_data_status = 2 where table_number = " + TABLE_NUMBER);
+					File.Delete(Path.Combine(arcDir, "vvaultmonitor_arc_" + TABLE_NUMBER + ".dmp"));
+					Exception ex = Assert.ThrowsAny<Exception>(() => inst.ImportMonitoringTableFromArc());
+					Assert.Contains("アーカイブファイルが見つかりませんでした。", ex.Message);
+					Assert.Equal("400", env.Psql("select monitoring_data_status from event_log_table where table_number = " + TABLE_NUMBER));
+
 					inst.Version = "4.5.8";
-					Exception ex = Assert.ThrowsAny<Exception>(() => inst.ArcVersionCheck());
+					ex = Assert.ThrowsAny<Exception>(() => inst.ArcVersionCheck());
 					Assert.Contains("[INS0139]", ex.Message);
 					inst.SetArcSettings(env.Root, null, null);
 					ex = Assert.ThrowsAny<Exception>(() => inst.ArcVersionCheck());

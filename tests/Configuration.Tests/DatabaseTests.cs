@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 
 using Configuration.database;
 using Xunit;
@@ -35,7 +36,7 @@ namespace Configuration.Tests
 				Assert.Equal("4.5.9", File.ReadAllText(Path.Combine(inst.DBDataConfPath, "version.conf")));
 				Assert.Contains("md5", File.ReadAllText(Path.Combine(inst.DBDataPath, "pg_hba.conf")));
 				Assert.Contains("port = " + env.Port, File.ReadAllText(Path.Combine(inst.DBDataPath, "postgresql.conf")));
-				Assert.Contains("registered", TestEnv.Run("regsvr32.exe", "/q " + Path.Combine(env.InstallPath, "pgsql", "lib", "pgevent.dll")));
+				Assert.Contains("registered", TestEnv.Run("regsvr32.exe", "/q " + TestEnv.Quote(Path.Combine(env.InstallPath, "pgsql", "lib", "pgevent.dll"))));
 
 				inst.stopDBService();
 				Assert.False(File.Exists(Path.Combine(inst.DBDataPath, "postmaster.pid")));
@@ -59,6 +60,30 @@ namespace Configuration.Tests
 				File.WriteAllText(Path.Combine(inst.DBDataPath, "left.txt"), "");
 				Exception ex = Assert.ThrowsAny<Exception>(() => inst.dbCreate());
 				Assert.Contains("[INS0106]", ex.Message);
+			}
+		}
+
+		[Fact]
+		public void FailedPasswordChangeKeepsAuthFile()
+		{
+			using (TestEnv env = new TestEnv())
+			{
+				Installer inst = env.NewInstaller();
+				inst.setCmdLine("I_DbPass");
+				inst.dbCreate();
+				inst.startDBService();
+				string hba = File.ReadAllText(Path.Combine(inst.DBDataPath, "pg_hba.conf"));
+				Exception ex = Assert.ThrowsAny<Exception>(() => inst.dbData());
+				Assert.Contains("[INS0112]", ex.ToString());
+				Assert.Equal(hba, File.ReadAllText(Path.Combine(inst.DBDataPath, "pg_hba.conf")));
+
+				// that file still lets the installer in: a SQL file in a folder whose path holds a space runs
+				string sqlFile = Path.Combine(env.Root, "from file.sql");
+				File.WriteAllText(sqlFile, "create table from_file (id int);");
+				object db = typeof(AbstConfiguration).GetMethod("getDBInstaller", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(inst, null);
+				db.GetType().GetMethod("execSQLFile").Invoke(db, new object[] { sqlFile });
+				Assert.Equal("1", env.Psql("select count(*) from pg_tables where tablename = 'from_file'"));
+				inst.stopDBService();
 			}
 		}
 

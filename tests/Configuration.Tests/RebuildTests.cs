@@ -23,7 +23,7 @@ namespace Configuration.Tests
 			up.backupAllTables();
 			up.stopService(up.SERVICE_ID_MAINTENANCE);
 			up.renameDBFolder();
-			TestEnv.Run("bash", Path.Combine(TestEnv.RepoRoot, "stubs", "pgsql.sh") + " " + env.InstallPath);
+			TestEnv.Run("bash", Path.Combine(TestEnv.RepoRoot, "stubs", "pgsql.sh") + " " + TestEnv.Quote(env.InstallPath));
 			up.createNewDB();
 			return up;
 		}
@@ -70,6 +70,23 @@ namespace Configuration.Tests
 				up.startDBService();
 				Assert.Equal("2", env.Psql("select count(*) from audit_share_" + UpdateTests.WeekTable(0)));
 				Assert.Equal("1", env.Psql("select count(*) from pg_tables where tablename = 'setting_files'"));
+				up.stopService(up.SERVICE_ID_MAINTENANCE);
+			}
+		}
+
+		[Fact]
+		public void FailureBeforeNewDatabaseFolderRollsBackToOldDatabase()
+		{
+			using (TestEnv env = new TestEnv())
+			{
+				Installer inst = UpdateTests.InstallWithShareTables(env);
+				Updater up = UpdateTests.NewUpdater(env, "2.2.0");
+				up.renameDBFolder();
+				up.Dispose();
+
+				Assert.False(Directory.Exists(inst.DBDataPath + "_bk"));
+				up.startDBService();
+				Assert.Equal("2", env.Psql("select count(*) from audit_share_" + UpdateTests.WeekTable(0)));
 				up.stopService(up.SERVICE_ID_MAINTENANCE);
 			}
 		}

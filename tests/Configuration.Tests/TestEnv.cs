@@ -42,14 +42,14 @@ namespace Configuration.Tests
 
 		public TestEnv()
 		{
-			Root = Path.Combine(Path.GetTempPath(), "cfgtest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+			Root = Path.Combine(Path.GetTempPath(), "cfg test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 			InstallPath = Path.Combine(Root, "install");
 			DBRoot = Path.Combine(Root, "dbroot");
 			TmpRoot = Path.Combine(Root, "tmproot");
 			StatePath = Path.Combine(Root, "winstub");
 			Directory.CreateDirectory(Path.Combine(InstallPath, "logs"));
 			Environment.SetEnvironmentVariable("WINSTUB_STATE", StatePath);
-			Run("bash", Path.Combine(RepoRoot, "stubs", "pgsql.sh") + " " + InstallPath);
+			Run("bash", Path.Combine(RepoRoot, "stubs", "pgsql.sh") + " " + Quote(InstallPath));
 			resetStatics();
 		}
 
@@ -96,6 +96,14 @@ namespace Configuration.Tests
 		}
 
 		/// <summary>
+		/// A path as one argument of a command line.
+		/// </summary>
+		public static string Quote(string path)
+		{
+			return "\"" + path + "\"";
+		}
+
+		/// <summary>
 		/// psql as the DB role with its password, over 127.0.0.1; unaligned output without headers.
 		/// </summary>
 		public string Psql(string sql, string db = "vauditdb")
@@ -110,7 +118,7 @@ namespace Configuration.Tests
 			{
 				if (File.Exists(Path.Combine(data, "postmaster.pid")))
 				{
-					Run(Path.Combine(InstallPath, "pgsql", "bin", "pg_ctl.exe"), "stop -w -m immediate -D " + data);
+					Run(Path.Combine(InstallPath, "pgsql", "bin", "pg_ctl.exe"), "stop -w -m immediate -D " + Quote(data));
 				}
 			}
 			log4net.LogManager.ResetConfiguration();
