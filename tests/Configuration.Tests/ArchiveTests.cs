@@ -38,8 +38,8 @@ namespace Configuration.Tests
 				string dump = Path.Combine(env.InstallPath, "pgsql", "bin", "pg_dump.exe");
 				string conn = "-Fc -h 127.0.0.1 -p " + env.Port + " -U vaudit -d vauditdb ";
 				TestEnv.Run(dump, conn + "-t " + share + " -t event_log_table -t data_count_log -t access_monitoring_rule -t access_monitoring_rule_log -t setting_files -t version_4_5_9 -f "
-					+ TestEnv.Quote(Path.Combine(arcDir, "vvaultaudit_arc_" + TABLE_NUMBER + ".dmp3")), env.Password);
-				TestEnv.Run(dump, conn + "-t " + monitor + " -f " + TestEnv.Quote(Path.Combine(arcDir, "vvaultmonitor_arc_" + TABLE_NUMBER + ".dmp")), env.Password);
+					+ ConfigurationUtil.quartStr(Path.Combine(arcDir, "vvaultaudit_arc_" + TABLE_NUMBER + ".dmp3")), env.Password);
+				TestEnv.Run(dump, conn + "-t " + monitor + " -f " + ConfigurationUtil.quartStr(Path.Combine(arcDir, "vvaultmonitor_arc_" + TABLE_NUMBER + ".dmp")), env.Password);
 			}
 		}
 

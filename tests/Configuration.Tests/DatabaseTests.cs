@@ -36,7 +36,7 @@ namespace Configuration.Tests
 				Assert.Equal("4.5.9", File.ReadAllText(Path.Combine(inst.DBDataConfPath, "version.conf")));
 				Assert.Contains("md5", File.ReadAllText(Path.Combine(inst.DBDataPath, "pg_hba.conf")));
 				Assert.Contains("port = " + env.Port, File.ReadAllText(Path.Combine(inst.DBDataPath, "postgresql.conf")));
-				Assert.Contains("registered", TestEnv.Run("regsvr32.exe", "/q " + TestEnv.Quote(Path.Combine(env.InstallPath, "pgsql", "lib", "pgevent.dll"))));
+				Assert.Contains("registered", TestEnv.Run("regsvr32.exe", "/q " + ConfigurationUtil.quartStr(Path.Combine(env.InstallPath, "pgsql", "lib", "pgevent.dll"))));
 
 				inst.stopDBService();
 				Assert.False(File.Exists(Path.Combine(inst.DBDataPath, "postmaster.pid")));

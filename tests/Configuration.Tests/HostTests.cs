@@ -51,9 +51,9 @@ namespace Configuration.Tests
 
 				inst.CreateTempDirectory();
 				inst.CreateInfDirectory();
-				Assert.Contains("S-1-5-18:(OI)(CI)(F)", TestEnv.Run("icacls.exe", TestEnv.Quote(inst.TmpPath)));
-				Assert.Contains("S-1-5-18:(OI)(CI)(F)", TestEnv.Run("icacls.exe", TestEnv.Quote(Path.Combine(env.InstallPath, "inf"))));
-				Assert.StartsWith("C ", TestEnv.Run("compact.exe", TestEnv.Quote(inst.TmpPath)));
+				Assert.Contains("S-1-5-18:(OI)(CI)(F)", TestEnv.Run("icacls.exe", ConfigurationUtil.quartStr(inst.TmpPath)));
+				Assert.Contains("S-1-5-18:(OI)(CI)(F)", TestEnv.Run("icacls.exe", ConfigurationUtil.quartStr(Path.Combine(env.InstallPath, "inf"))));
+				Assert.StartsWith("C ", TestEnv.Run("compact.exe", ConfigurationUtil.quartStr(inst.TmpPath)));
 			}
 		}
 

@@ -23,7 +23,7 @@ namespace Configuration.Tests
 			up.backupAllTables();
 			up.stopService(up.SERVICE_ID_MAINTENANCE);
 			up.renameDBFolder();
-			TestEnv.Run("bash", Path.Combine(TestEnv.RepoRoot, "stubs", "pgsql.sh") + " " + TestEnv.Quote(env.InstallPath));
+			TestEnv.Run("bash", Path.Combine(TestEnv.RepoRoot, "stubs", "pgsql.sh") + " " + ConfigurationUtil.quartStr(env.InstallPath));
 			up.createNewDB();
 			return up;
 		}

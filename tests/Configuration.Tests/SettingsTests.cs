@@ -137,7 +137,7 @@ namespace Configuration.Tests
 		{
 			using (TestEnv env = new TestEnv())
 			{
-				TestEnv.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=TestRoot -outform DER -keyout " + TestEnv.Quote(Path.Combine(env.Root, "root.key")) + " -out " + TestEnv.Quote(Path.Combine(env.InstallPath, "RootCA.cer")));
+				TestEnv.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=TestRoot -outform DER -keyout " + ConfigurationUtil.quartStr(Path.Combine(env.Root, "root.key")) + " -out " + ConfigurationUtil.quartStr(Path.Combine(env.InstallPath, "RootCA.cer")));
 				Installer inst = env.NewInstaller();
 				inst.rootCertificate();
 				X509Certificate2 root = new X509Certificate2(Path.Combine(env.InstallPath, "RootCA.cer"));

@@ -49,7 +49,7 @@ namespace Configuration.Tests
 			StatePath = Path.Combine(Root, "winstub");
 			Directory.CreateDirectory(Path.Combine(InstallPath, "logs"));
 			Environment.SetEnvironmentVariable("WINSTUB_STATE", StatePath);
-			Run("bash", Path.Combine(RepoRoot, "stubs", "pgsql.sh") + " " + Quote(InstallPath));
+			Run("bash", Path.Combine(RepoRoot, "stubs", "pgsql.sh") + " " + ConfigurationUtil.quartStr(InstallPath));
 			resetStatics();
 		}
 
@@ -96,14 +96,6 @@ namespace Configuration.Tests
 		}
 
 		/// <summary>
-		/// A path as one argument of a command line.
-		/// </summary>
-		public static string Quote(string path)
-		{
-			return "\"" + path + "\"";
-		}
-
-		/// <summary>
 		/// psql as the DB role with its password, over 127.0.0.1; unaligned output without headers.
 		/// </summary>
 		public string Psql(string sql, string db = "vauditdb")
@@ -118,7 +110,7 @@ namespace Configuration.Tests
 			{
 				if (File.Exists(Path.Combine(data, "postmaster.pid")))
 				{
-					Run(Path.Combine(InstallPath, "pgsql", "bin", "pg_ctl.exe"), "stop -w -m immediate -D " + Quote(data));
+					Run(Path.Combine(InstallPath, "pgsql", "bin", "pg_ctl.exe"), "stop -w -m immediate -D " + ConfigurationUtil.quartStr(data));
 				}
 			}
 			log4net.LogManager.ResetConfiguration();

@@ -86,7 +86,7 @@ namespace Configuration.Tests
 				Assert.Equal("4.5.9", File.ReadAllText(Path.Combine(inst.DBDataConfPath, "version.conf")));
 				Assert.False(File.Exists(Path.Combine(menu, "ユーザーマニュアル.lnk")));
 				Assert.Equal("done", File.ReadAllText(Path.Combine(env.InstallPath, "inf", "Complete.ves")));
-				Assert.StartsWith("C ", TestEnv.Run("compact.exe", TestEnv.Quote(inst.TmpPath)));
+				Assert.StartsWith("C ", TestEnv.Run("compact.exe", ConfigurationUtil.quartStr(inst.TmpPath)));
 				AgentSetting agent = SettingManager.getInstance().loadSettingFile<AgentSetting>(Path.Combine(env.InstallPath, "VVAULTAUDITAgent.config"));
 				Assert.Equal(1, agent.Warn_Data_Free_GB);
 				Assert.Equal(1, agent.Basic.IndexType);
