@@ -324,8 +324,7 @@ namespace Configuration
             set
             {
                 crrentFeatureType = value;
-                EnumFeature tmp = (EnumFeature)Enum.Parse(Type.GetType("Configuration.EnumFeature"), value);
-                ErrorGenerator.GetInstance().CurrentFeatureType = tmp;
+                ErrorGenerator.GetInstance().CurrentFeatureType = (EnumFeature)Enum.Parse(typeof(EnumFeature), value);
             }
 
             get { return crrentFeatureType; }

@@ -392,14 +392,13 @@ namespace Configuration
             optionSb.Append(" -p ").Append(Port);
             optionSb.Append(" -d ").Append(DBName);
             optionSb.Append(" -q -f ").Append(ConfigurationUtil.quartStr(filePath));
-            String dbOption = optionSb.ToString();
 
             // The options are passed to exec() rather than to the constructor, unlike the other
             // launchers in this class.
             var exec = new Common.ApplicationLauncher(pg_psqlPath, "");
             exec.IsConsoleRead = true;
             exec.ConsoleMessageReceived += new Common.ConsoleReadEventHandler(ConfigurationUtil.LogWriteHandler);
-            exec.exec(dbOption);
+            exec.exec(optionSb.ToString());
         }
 
         /// <summary>

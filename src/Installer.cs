@@ -568,8 +568,8 @@ namespace Configuration
 
 		#endregion
 
-		private new const string arcNameHeader = "vvaultaudit_arc_";
-		private new const string arcNameHeaderAM = "vvaultmonitor_arc_";
+		private const string arcNameHeader = "vvaultaudit_arc_";
+		private const string arcNameHeaderAM = "vvaultmonitor_arc_";
 
 		#region アーカイブ復元関連
 

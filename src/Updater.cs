@@ -42,7 +42,7 @@ namespace Configuration
         [UpdaterInf(1, 1, 0, IsReboot=false, IsDBServerWorking=true)]
         public void update1_1_0(AgentSetting asetting, ViewerSetting vsetting)
         {
-            logger.InfoFormat("警告閾値変更", new object[0]);
+            logger.Info("警告閾値変更");
             asetting.Warn_Data_Free_GB = 1;
             asetting.Warn_Arc_Free_GB = 1;
         }
@@ -51,9 +51,9 @@ namespace Configuration
         public void update1_2_0(AgentSetting asetting, ViewerSetting vsetting)
         {
             logger.Info("DBデータディレクトリのアクセス権を更新します");
-            ConfigurationUtil.setSecureAccessAuthority(base.DBDataPath);
+            ConfigurationUtil.setSecureAccessAuthority(DBDataPath);
             logger.Info("一時ファイル出力ディレクトリのアクセス権を更新します");
-            ConfigurationUtil.setSecureAccessAuthority(base.TmpPath);
+            ConfigurationUtil.setSecureAccessAuthority(TmpPath);
             setPGRoongaSetting(getDBInstaller());
             string[] alter_sql = Configuration.Properties.Resources.VAudit_update_1_2_0.Split(new char[] { ';' });
             this.updateDB(true, alter_sql);
@@ -279,11 +279,11 @@ namespace Configuration
         [UpdaterInf(4, 3, 0, IsReboot = false, IsDBServerWorking = true)]
         public void update4_3_0(AgentSetting asetting, ViewerSetting vsetting)
         {
-            logger.InfoFormat("アーカイブ自動削除条件変更", new object[0]);
+            logger.Info("アーカイブ自動削除条件変更");
             asetting.Basic.ArchiveDeleteCondition = ArchiveDeleteCondition.Month;
             
             //圧縮属性を設定
-            logger.InfoFormat("一時ファイル保存先圧縮属性設定", new object[0]);
+            logger.Info("一時ファイル保存先圧縮属性設定");
             FileSystemCompression comp = FileSystemCompression.Create(asetting.Basic.Tmp_Dir);
             comp.Compress(true, CompressOption.STANDARD);
         }
@@ -304,7 +304,7 @@ namespace Configuration
         {
             logger.Info("postgres.confの更新");
             DBInstaller install = this.getDBInstaller();
-            ConfigurationUtil.SaveDBSettingsFile(Path.Combine(base.DBDataPath, "postgresql.conf"), base.ServerName, base.PortDatabase, install.maxConnectionsCustom);
+            ConfigurationUtil.SaveDBSettingsFile(Path.Combine(DBDataPath, "postgresql.conf"), ServerName, PortDatabase, install.maxConnectionsCustom);
 
             logger.Info("インデックス作成のタイムアウト値の更新");
             asetting.DB.CreatePgrnIndexCommandTimeout = 10800;
@@ -472,24 +472,20 @@ namespace Configuration
             get
             {
                 DirectoryInfo di = this.getShortcutDir();
-                return (((di.Attributes & FileAttributes.Hidden)) == FileAttributes.Hidden);
+                return (di.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden;
             }
         }
 
         public bool update()
         {
-            bool flag;
             try
             {
-                logger.InfoFormat("アップデート実行::{0}", base.CurrentVersion.Trim());
+                logger.InfoFormat("アップデート実行::{0}", CurrentVersion.Trim());
                 SettingManager instance = SettingManager.getInstance();
                 AgentSetting asetting = instance.getSetting<AgentSetting>();
                 ViewerSetting vsetting = instance.getSetting<ViewerSetting>();
-                int[] vernum = base.getCurrentVersionNum();
-                int v1 = vernum[0];
-                int v2 = vernum[1];
-                int v3 = vernum[2];
-                logger.DebugFormat("ver:{0}.{1}.{2}", v1, v2, v3);
+                int[] vernum = getCurrentVersionNum();
+                logger.DebugFormat("ver:{0}.{1}.{2}", vernum[0], vernum[1], vernum[2]);
                 bool is_reboot = false;
                 // Update methods are sorted by their UpdaterInf version through VersionComp, not
                 // by declaration order. update4_1_0 is declared before update3_0_4 but still runs
@@ -506,7 +502,7 @@ namespace Configuration
                 {
                     int[] vern = kv.Key.getVersion();
                     string v = string.Format("{0}.{1}.{2}", vern[0], vern[1], vern[2]);
-                    logger.InfoFormat("アップデート処理開始：" + v, new object[0]);
+                    logger.Info("アップデート処理開始：" + v);
                     // Each step's attribute decides whether the maintenance service (the DB
                     // server) must be running or stopped while it runs. For example, update4_4_0
                     // rewrites postgresql.conf with the service stopped.
@@ -524,7 +520,7 @@ namespace Configuration
                     }
                     catch (TargetInvocationException tie)
                     {
-                        throw new Exception(string.Format("{3} バージョン：{0}.{1}.{2}[INS0003]", new object[] { vern[0], vern[1], vern[2], tie.InnerException.Message }), tie.InnerException);
+                        throw new Exception(string.Format("{3} バージョン：{0}.{1}.{2}[INS0003]", vern[0], vern[1], vern[2], tie.InnerException.Message), tie.InnerException);
                     }
                     // A reboot is required if any single executed step asks for it.
                     is_reboot |= kv.Key.IsReboot;
@@ -533,7 +529,7 @@ namespace Configuration
                 {
                     logger.Info("エージェントサービスの設定ファイルの更新");
                     ErrorGenerator.GetInstance().riseError(EnumError.SaveAgentSettings);
-                    instance.saveSettingFile<AgentSetting>(base.AgentService_exeConfigPath, asetting);
+                    instance.saveSettingFile<AgentSetting>(AgentService_exeConfigPath, asetting);
                 }
                 catch (Exception e)
                 {
@@ -543,7 +539,7 @@ namespace Configuration
                 {
                     logger.Info("VVAULT AUDIT Viewerの設定ファイルの更新");
                     ErrorGenerator.GetInstance().riseError(EnumError.SaveViewerSettings);
-                    instance.saveSettingFile<ViewerSetting>(base.Viewer_exeConfigPath, vsetting);
+                    instance.saveSettingFile<ViewerSetting>(Viewer_exeConfigPath, vsetting);
                 }
                 catch (Exception e)
                 {
@@ -553,19 +549,19 @@ namespace Configuration
                 // succeed. If any of them fails, the recorded version stays old.
                 try
                 {
-                    if (!Directory.Exists(base.DBDataConfPath))
+                    if (!Directory.Exists(DBDataConfPath))
                     {
-                        logger.InfoFormat("メインＤＢに設定ファイル管理ディレクトリを作成：{0}", base.DBDataConfPath);
-                        Directory.CreateDirectory(base.DBDataConfPath);
+                        logger.InfoFormat("メインＤＢに設定ファイル管理ディレクトリを作成：{0}", DBDataConfPath);
+                        Directory.CreateDirectory(DBDataConfPath);
                     }
-                    logger.InfoFormat("メインＤＢバージョンファイルを出力：{0}", Path.Combine(base.DBDataConfPath, VERSION_FILE_NAME));
-                    this.resetDBVersionFile(base.DBDataConfPath);
+                    logger.InfoFormat("メインＤＢバージョンファイルを出力：{0}", Path.Combine(DBDataConfPath, VERSION_FILE_NAME));
+                    this.resetDBVersionFile(DBDataConfPath);
                 }
                 catch (Exception e)
                 {
                     throw new Exception("バージョンファイルの更新に失敗しました。[INS0131]", e);
                 }
-                flag = is_reboot;
+                return is_reboot;
             }
             catch (Exception e)
             {
@@ -578,7 +574,6 @@ namespace Configuration
                 // including after a step that started it.
                 stopService(SERVICE_ID_MAINTENANCE);
             }
-            return flag;
         }
 
 
@@ -588,7 +583,7 @@ namespace Configuration
         /// </summary>
         public SortedDictionary<UpdaterInfAttribute, MethodInfo> getUpdateMethods(int[] vernum)
         {
-            MethodInfo[] mis = base.GetType().GetMethods();
+            MethodInfo[] mis = GetType().GetMethods();
             SortedDictionary<UpdaterInfAttribute, MethodInfo> act_mi = new SortedDictionary<UpdaterInfAttribute, MethodInfo>(new VersionComp());
             foreach (MethodInfo mi in mis)
             {
@@ -598,7 +593,7 @@ namespace Configuration
                     ParameterInfo[] pis = mi.GetParameters();
                     // A step's parameters must be exactly (AgentSetting, ViewerSetting), because
                     // update() invokes each step with those two arguments.
-                    if (((pis.Length != 2) || !pis[0].ParameterType.Equals(typeof(AgentSetting))) || !pis[1].ParameterType.Equals(typeof(ViewerSetting)))
+                    if (pis.Length != 2 || !pis[0].ParameterType.Equals(typeof(AgentSetting)) || !pis[1].ParameterType.Equals(typeof(ViewerSetting)))
                     {
                         throw new Exception("【プログラムエラー】:アップデートメソッドの引数は{AgentSetting, ViewerSetting}にして下さい。" + mi.Name);
                     }
@@ -757,11 +752,9 @@ namespace Configuration
             foreach (string indexName in groongaIndexNames)
             {
                 string index_name = string.Format(indexName, table_name);
-                String pgn_table_name = null;
-
                 // The query returns an empty result when the name is not a PGroonga index, so
                 // flushing cannot continue and an exception is thrown.
-                pgn_table_name = db.execQueryWithPassword("SELECT pgroonga.table_name('" + index_name + "') :: varchar");
+                String pgn_table_name = db.execQueryWithPassword("SELECT pgroonga.table_name('" + index_name + "') :: varchar");
 
                 if (string.IsNullOrEmpty(pgn_table_name))
                 {
@@ -920,7 +913,7 @@ namespace Configuration
         {
             // This is the table number for the reference day two weeks back from today, based on
             // the install's day of week. Tables numbered below it count as old.
-            get { return QueryEventLogTable.createTableNumberCurrent(EventLogUtil.getReferenceDay(DateTime.Now, (DayOfWeek)int.Parse(base.Install_DOW), -2)); }
+            get { return QueryEventLogTable.createTableNumberCurrent(EventLogUtil.getReferenceDay(DateTime.Now, (DayOfWeek)int.Parse(Install_DOW), -2)); }
         }
 
         public int getVanishTableCount()
@@ -991,7 +984,7 @@ namespace Configuration
                 {
                     // A missing win_logon table is expected when upgrading from a version older
                     // than 1.2.0.
-                    if (table.Equals("win_logon") && isVerUp(base.getCurrentVersionNum(), 1, 2, 0))
+                    if (table.Equals("win_logon") && isVerUp(getCurrentVersionNum(), 1, 2, 0))
                     {
                         logger.Info("win_logonテーブルは未だ作られていないので無視します。");
                         continue;
@@ -1031,8 +1024,7 @@ namespace Configuration
 
                     if (tattr.tattr.CreateFTSindex != null)
                     {
-                        int i = asetting.Basic.IndexType;
-                        sqleng = tattr.tattr.CreateFTSindex[i];
+                        sqleng = tattr.tattr.CreateFTSindex[asetting.Basic.IndexType];
                     }
 
                     this.updateDB(String.Format(tattr.tattr.CreateSQL+ sqleng, ntable));
@@ -1079,7 +1071,7 @@ namespace Configuration
                 //リストア対象のファイルが無ければ
                 if (!File.Exists(dumppath))
                 {
-                    if (table.Equals("win_logon") && isVerUp(base.getCurrentVersionNum(), 1, 2, 0))
+                    if (table.Equals("win_logon") && isVerUp(getCurrentVersionNum(), 1, 2, 0))
                     {
                         logger.Debug("win_logonテーブルはアップデート時に作成されます。");
                         continue;
@@ -1139,9 +1131,7 @@ namespace Configuration
             {
                 try
                 {
-                    AbstDBInstaller dbinst;
-
-                    dbinst = new DBInstaller();
+                    AbstDBInstaller dbinst = new DBInstaller();
                     dbinst.InstallPath = this.installPath;
                     dbinst.DBDataPath = this.DBDataPath;
                     dbinst.UserName = this.UserName;

@@ -106,10 +106,7 @@ namespace Configuration
 				logger.InfoFormat("アップデート実行::{0}", CurrentVersion.Trim());
 
 				int[] vernum = getCurrentVersionNum();
-				int mager = vernum[0];
-				int minor = vernum[1];
-				int build = vernum[2];
-				logger.DebugFormat("ver:{0}.{1}.{2}", mager, minor, build);
+				logger.DebugFormat("ver:{0}.{1}.{2}", vernum[0], vernum[1], vernum[2]);
 
 				// バージョン番号順に更新実行メソッドが実行される様に、SortedDictionary使用
 				bool result = false;
@@ -265,7 +262,7 @@ namespace Configuration
 			}
 
 			// True only when every listed file could be opened before the timeout.
-			return confFileList.Count == 0; ;
+			return confFileList.Count == 0;
 
 		}
 

@@ -139,9 +139,7 @@ namespace Configuration.database
 			}
 			if (0 < errors.Count)
 			{
-				string[] strArray = errors.ToArray();
-				string errstr = string.Join(", ", strArray);
-				throw new ArgumentException("以下のパラメータが不足しています。\n" + errstr);
+				throw new ArgumentException("以下のパラメータが不足しています。\n" + string.Join(", ", errors));
 			}
 		}
 
