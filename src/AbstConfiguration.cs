@@ -25,7 +25,7 @@ namespace Configuration
         /// <summary>
         /// 現在処理中の機能種別を保持します。
         /// </summary>
-        private string crrentFeatureType = "";
+        private string currentFeatureType = "";
 
         /// <summary>
         /// 開始日時を表します。
@@ -323,11 +323,11 @@ namespace Configuration
         {
             set
             {
-                crrentFeatureType = value;
+                currentFeatureType = value;
                 ErrorGenerator.GetInstance().CurrentFeatureType = (EnumFeature)Enum.Parse(typeof(EnumFeature), value);
             }
 
-            get { return crrentFeatureType; }
+            get { return currentFeatureType; }
         }
 
         /// <summary>
@@ -497,11 +497,11 @@ namespace Configuration
             {
                 return;
             }
-            ConsoleParamList argss = new ConsoleParamList();
-            argss.AddAll(command.Split());//setCmdLine　引数に指定したコンソールコマンドのオプションをリストに追加
+            ConsoleParamList args = new ConsoleParamList();
+            args.AddAll(command.Split());//setCmdLine　引数に指定したコンソールコマンドのオプションをリストに追加
             string cmdOptStr = "";
 
-            foreach (var item in argss)
+            foreach (var item in args)
             {
                 if (item.Key != null && item.Key.ToLower().Contains("-agentcfg"))
                 {
@@ -536,13 +536,13 @@ namespace Configuration
         public void setLogger(string filepath)
         {
             log4net.Layout.ILayout layout = new log4net.Layout.PatternLayout("%d %-5p - %m%n");
-            log4net.Appender.FileAppender retValue = new log4net.Appender.FileAppender(layout, filepath, true);
-            retValue.Threshold = Debug_Mode ? log4net.Core.Level.Debug : log4net.Core.Level.Info;
+            log4net.Appender.FileAppender appender = new log4net.Appender.FileAppender(layout, filepath, true);
+            appender.Threshold = Debug_Mode ? log4net.Core.Level.Debug : log4net.Core.Level.Info;
             PrivacyModeLogger.IS_PRIVACY = false;
-            retValue.LockingModel = new log4net.Appender.FileAppender.MinimalLock();//Minimalはプロセス間の同時出力が可能
-            retValue.ActivateOptions();
+            appender.LockingModel = new log4net.Appender.FileAppender.MinimalLock();//Minimalはプロセス間の同時出力が可能
+            appender.ActivateOptions();
 
-            log4net.Config.BasicConfigurator.Configure(retValue);
+            log4net.Config.BasicConfigurator.Configure(appender);
 
             LogDirPath = Path.GetDirectoryName(filepath);
         }

@@ -212,7 +212,7 @@ namespace Configuration
                 // Identifier quotes in the role name and literal quotes in the password are
                 // doubled, so neither value can end its quoted token. A null password is sent as
                 // an empty literal.
-                String sb = string.Format("alter role \"{0}\" encrypted password '{1}'"
+                String sql = string.Format("alter role \"{0}\" encrypted password '{1}'"
                              , UserName.Replace("\"", "\"\""), (UserPass ?? "").Replace("'", "''"));
                 Configuration.database.SQLExector exec = new Configuration.database.SQLExector
                 {
@@ -221,7 +221,7 @@ namespace Configuration
                     Host = ServerName,
                     Port = Port,
                     DatabaseName = "template1",
-                    Queries = new string[] { sb }
+                    Queries = new string[] { sql }
                 };
                 exec.Execute();
 

@@ -253,13 +253,13 @@ namespace Configuration
 					// The function DDL runs before the table script, so the functions exist by the
 					// time the create statements run. The script is split on ';', so no statement
 					// in it can contain a semicolon inside a literal or body.
-					FileInfo[] files1 = { new FileInfo(Path.Combine(curDir, "VAudit_function.ddl")) };
+					FileInfo[] functionFiles = { new FileInfo(Path.Combine(curDir, "VAudit_function.ddl")) };
 
-					dbInst.execSQLWithPassword(files1);
+					dbInst.execSQLWithPassword(functionFiles);
 
-					String[] sql2 = Configuration.Properties.Resources.VAudit_create.Split(';');
+					String[] createSql = Configuration.Properties.Resources.VAudit_create.Split(';');
 
-					dbInst.execSQLWithPassword(sql2);
+					dbInst.execSQLWithPassword(createSql);
 
 					// This flushes PGroonga's buffered index data to disk after the tables are
 					// created.
@@ -509,10 +509,10 @@ namespace Configuration
 				}
 
 				// 証明書のインストール
-				string thumPrint = null;
+				string thumbprint = null;
 				try
 				{
-					thumPrint  = CertUtil.setCert(CertificateSetting.CertFilePath, CertificateSetting.CertPassWD);
+					thumbprint  = CertUtil.setCert(CertificateSetting.CertFilePath, CertificateSetting.CertPassWD);
 				}
 				catch (Exception e)
 				{
@@ -523,7 +523,7 @@ namespace Configuration
 				int wcfPort = int.Parse(PortWCF);
 				try
 				{
-					CertUtil.setPortCert(wcfPort, thumPrint);
+					CertUtil.setPortCert(wcfPort, thumbprint);
 				}
 				catch (Exception e)
 				{
@@ -1005,7 +1005,7 @@ namespace Configuration
 					}
 
 					// 確認する
-					String[] test1 = key[5].Split('_');
+					String[] verParts = key[5].Split('_');
 					// When the listing holds several version tables, the highest one wins: a name
 					// is skipped only if the version already kept compares greater, so equal or
 					// higher ones overwrite it. For example, version_2_1_0 then version_2_0_5
@@ -1013,17 +1013,17 @@ namespace Configuration
 					if (ret != null)
 					{
 						int[] numRet = convStrToVer(ret);
-						int[] testRet = { int.Parse(test1[1]), int.Parse(test1[2]), int.Parse(test1[3]) };
+						int[] tableVer = { int.Parse(verParts[1]), int.Parse(verParts[2]), int.Parse(verParts[3]) };
 
 						// 確認済みバージョンより小さければスルー
-						if (Common.Utility.Compare(numRet, testRet) > 0)
+						if (Common.Utility.Compare(numRet, tableVer) > 0)
 						{
 							return;
 						}
 					}
 
 					//登録
-					ret = string.Format("{0}.{1}.{2}", test1[1], test1[2], test1[3]);
+					ret = string.Format("{0}.{1}.{2}", verParts[1], verParts[2], verParts[3]);
 				};
 
 				StringBuilder sb = new StringBuilder(" -l ");

@@ -623,11 +623,11 @@ namespace Configuration
         public bool checkSettingFiles(int timeoutSec)
         {
             logger.InfoFormat("設定ファイルチェック::{0}", timeoutSec);
-            List<String> l = new List<String> { AgentService_exeConfigPath, Viewer_exeConfigPath};
-            DateTime end = DateTime.Now;
-            while ((DateTime.Now - end).TotalSeconds < timeoutSec)
+            List<String> confFileList = new List<String> { AgentService_exeConfigPath, Viewer_exeConfigPath};
+            DateTime start = DateTime.Now;
+            while ((DateTime.Now - start).TotalSeconds < timeoutSec)
             {
-                foreach (string s in new List<string>(l))
+                foreach (string s in new List<string>(confFileList))
                 {
                     logger.DebugFormat("ファイルチェック：{0}", s);
                     if (File.Exists(s))
@@ -635,7 +635,7 @@ namespace Configuration
                         try
                         {
                             new FileStream(s, FileMode.Open, FileAccess.ReadWrite, FileShare.Read).Close();
-                            l.Remove(s);
+                            confFileList.Remove(s);
                             continue;
                         }
                         catch (Exception e)
@@ -649,17 +649,17 @@ namespace Configuration
                         logger.InfoFormat("ファイルが見つかりません：{0}", s);
                     }
                 }
-                if (l.Count == 0)
+                if (confFileList.Count == 0)
                 {
                     break;
                 }
                 Thread.Sleep(5000);
             }
-            foreach (string s in l)
+            foreach (string s in confFileList)
             {
                 logger.WarnFormat("ファイルを開けませんでした：{0}", s);
             }
-            return (l.Count == 0);
+            return (confFileList.Count == 0);
         }
 
         public void enableMaintService()

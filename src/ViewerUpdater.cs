@@ -15,15 +15,15 @@ namespace Configuration
 	{
 		private int[] _ver;
 
-		/// <param name="mager">メジャーバージョン</param>
+		/// <param name="major">メジャーバージョン</param>
 		/// <param name="minor">マイナーバージョン</param>
 		/// <param name="build">ビルド番号</param>
-		public UpdaterInfAttribute(int mager, int minor, int build)
+		public UpdaterInfAttribute(int major, int minor, int build)
 		{
 			// Version is kept as major, minor, build; getVersion hands back this same array, so
 			// callers must not change it.
 			_ver = new int[3];
-			_ver[0] = mager;
+			_ver[0] = major;
 			_ver[1] = minor;
 			_ver[2] = build;
 
