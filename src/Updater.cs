@@ -74,7 +74,7 @@ namespace Configuration
         {
             logger.InfoFormat("event_log_table.data_statusの{0}より前のものを削除に移行します", ShiftEventTableNumber);
             string sqlBase = "update event_log_table set data_status={0} where table_number<{1}";
-            string[] sql = new string[] { string.Format(sqlBase, 400, ShiftEventTableNumber) };
+            string[] sql = new string[] { string.Format(sqlBase, (int)EventLogStatus.Delete, ShiftEventTableNumber) };
             this.updateDB(sql);
             logger.Info("古いOSSライセンス文書を削除します");
             deleteOssDir("postgresql-9.3.8");
@@ -947,12 +947,12 @@ namespace Configuration
             try
             {
                 var install = this.getDBInstaller();
-                // The query selects tables with data_status 1, plus tables from the shift number
+                // The query selects tables with data_status OK, plus tables from the shift number
                 // onward that are not deleted. Each one is added both to the dump list and to
                 // sharetableList.
                 var tsql = "select table_type,table_number from event_log_table where data_status={0} or (table_number>={1} and data_status!={2})";
                 foreach (var table in install.execQueryWithPasswordList(
-                    string.Format(tsql, 1, this.ShiftEventTableNumber, (int)EventLogTableDataStatus.DATA_STATUS_DELETED)))
+                    string.Format(tsql, (int)EventLogStatus.OK, this.ShiftEventTableNumber, (int)EventLogTableDataStatus.DATA_STATUS_DELETED)))
                 {
 
                     tableList.Add(DBQueryUtil.getTableName(table[0], table[1]));
