@@ -377,10 +377,10 @@ namespace Configuration
         protected string pg_Path => Path.Combine(installPath, "pgsql");
 
         /// <summary>
-        /// PostgreSQLの"pg_ctrl.exe"のパスを返却します。
+        /// PostgreSQLの"pg_ctl.exe"のパスを返却します。
         /// </summary>
-        /// <returns>PostgreSQLの"pg_ctrl.exe"のパス</returns>
-        protected string pg_ctrlPath => Path.Combine(pg_Path, @"bin\pg_ctl.exe");
+        /// <returns>PostgreSQLの"pg_ctl.exe"のパス</returns>
+        protected string pg_ctlPath => Path.Combine(pg_Path, @"bin\pg_ctl.exe");
 
         /// <summary>
         /// バックアップ資材格納フォルダのパスを返却します。
@@ -744,7 +744,7 @@ namespace Configuration
         public void CreateMaintService()
         {
             //デマンド起動でサービス作成
-            string path = $"\"{pg_ctrlPath}\" runservice -N \"{SERVICE_ID_MAINTENANCE}\" -w -D \"{DBDataPath}\" -l \"{DBDataPath}\\dblog.txt\"";
+            string path = $"\"{pg_ctlPath}\" runservice -N \"{SERVICE_ID_MAINTENANCE}\" -w -D \"{DBDataPath}\" -l \"{DBDataPath}\\dblog.txt\"";
             InstallService(SERVICE_ID_MAINTENANCE, SERVICE_DISPLAY_MAINTENANCE, path, "own", "demand");
         }
 

@@ -30,11 +30,11 @@ namespace Configuration
         /// </summary>
         public abstract void SetAuthority();
         /// <summary>
-        /// Postgress が動くディレクトリを初期化する。
+        /// PostgreSQL が動くディレクトリを初期化する。
         /// </summary>
         public abstract void PrepareDBDataDirectory();
         protected string pg_Path { get { return Path.Combine(InstallPath, "pgsql"); } }
-        protected string pg_ctrlPath { get { return Path.Combine(pg_Path, "bin\\pg_ctl.exe"); } }
+        protected string pg_ctlPath { get { return Path.Combine(pg_Path, "bin\\pg_ctl.exe"); } }
         protected string pg_createDBPath { get { return Path.Combine(pg_Path, "bin\\createdb"); } }
         protected string pg_initDBPath { get { return Path.Combine(pg_Path, "bin\\initdb.exe"); } }
         protected string pg_psqlPath { get { return Path.Combine(pg_Path, "bin\\psql.exe"); } }
@@ -277,7 +277,7 @@ namespace Configuration
                 throw new ArgumentNullException("UserPass");
             }
 
-            // Posgresql ユーザが参照、実行する権限を設定
+            // PostgreSQL ユーザが参照、実行する権限を設定
             // アクセス権の NTFS チェック
             try
             {

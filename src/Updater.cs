@@ -763,7 +763,7 @@ namespace Configuration
 
                 logger.InfoFormat("PGROONGA IO確定：{0}({1})", index_name, pgn_table_name);
                 // インデックスをフラッシュする
-                //※pgroonga.flush()は遅いので、qroonga.io_flushを指定。
+                //※pgroonga.flush()は遅いので、groonga の io_flush を指定。
                 db.execSQLWithPassword(new string[] { "SELECT pgroonga.command('io_flush --target_name " + pgn_table_name + "');" });
 
                 // The lexicon name is derived from the source table name. For example,
