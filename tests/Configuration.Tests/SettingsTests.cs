@@ -41,8 +41,14 @@ namespace Configuration.Tests
 		{
 			using (TestEnv env = new TestEnv())
 			{
-				TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-				listener.Start();
+				// below the ephemeral range: Mono counts every TCP socket as a listener, so the
+				// test's own closed psql connections would take the neighbouring ports
+				TcpListener listener = null;
+				for (int p = 20000; listener == null; p += 10)
+				{
+					try { listener = new TcpListener(IPAddress.Loopback, p); listener.Start(); }
+					catch (SocketException) { listener = null; }
+				}
 				try
 				{
 					int busy = ((IPEndPoint)listener.LocalEndpoint).Port;
