@@ -74,7 +74,7 @@ namespace Configuration
 		internal static int runTool(string cmd, string args, out List<string> output)
 		{
 			List<string> lines = new List<string>();
-			using (ApplicationLauncher app = new ApplicationLauncher(cmd, args))
+			using (ApplicationLauncher app = new ApplicationLauncher(cmd))
 			{
 				app.IsConsoleRead = true;
 				app.ConsoleMessageReceived += (proc, message, isError) => lines.Add(message);
